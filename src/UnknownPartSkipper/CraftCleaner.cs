@@ -88,6 +88,13 @@ namespace UnknownPartSkipper
             }
 
             Dictionary<int, int> indexMap = BuildIndexMap(parts.Length, removalSet);
+            // A removed part hands its children on to its nearest kept parent;
+            // a removed root hands them, and its place, to the first part kept.
+            foreach (int idx in unknownIndices)
+            {
+                int keptIdx = KeptParentIndex(parts, idx, removalSet);
+                if (keptIdx < parts.Length) indexMap[idx] = indexMap[keptIdx];
+            }
             for (int i = 0; i < parts.Length; i++)
             {
                 if (removalSet.Contains(i)) continue;
@@ -105,6 +112,12 @@ namespace UnknownPartSkipper
                     indexMap.TryGetValue(rootIdx, out newIdx);
                     root.RemoveValue("root");
                     root.AddValue("root", newIdx.ToString());
+                    if (removalSet.Contains(rootIdx) && newIdx >= 0)
+                    {
+                        ConfigNode newRoot = parts[KeptParentIndex(parts, rootIdx, removalSet)];
+                        newRoot.RemoveValue("parent");
+                        newRoot.AddValue("parent", "-1");
+                    }
                 }
             }
 
@@ -144,6 +157,27 @@ namespace UnknownPartSkipper
                 }
             }
             return map;
+        }
+
+        /// <summary>
+        /// Original index of the nearest kept part above a removed one, or of
+        /// the first part kept when none is above it (parts.Length if none is).
+        /// </summary>
+        private static int KeptParentIndex(ConfigNode[] parts, int idx, HashSet<int> removed)
+        {
+            for (int n = 0; n < parts.Length && removed.Contains(idx); n++)
+            {
+                int up;
+                if (!int.TryParse(parts[idx].GetValue("parent"), out up) ||
+                    up < 0 || up >= parts.Length)
+                    break;
+                idx = up;
+            }
+            if (!removed.Contains(idx)) return idx;
+
+            idx = 0;
+            while (removed.Contains(idx)) idx++;
+            return idx;
         }
 
         private static void RemapParentIndex(ConfigNode pn, Dictionary<int, int> indexMap)

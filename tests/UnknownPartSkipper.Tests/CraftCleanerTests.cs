@@ -90,8 +90,20 @@ PART
             ConfigNode[] parts = vessel.GetNodes("PART");
             Assert.Equal("1", vessel.GetValue("root"));
             Assert.Equal("tank", parts[0].GetValue("name"));
-            Assert.Equal("-1", parts[0].GetValue("parent"));
+            Assert.Equal("1", parts[0].GetValue("parent"));
             Assert.Equal("-1", parts[1].GetValue("parent"));
+
+            // A removed root: the first part kept takes its place.
+            vessel = ConfigNode.Parse(
+                "root = 0\nPART\n{\n\tname = ghost\n\tparent = -1\n}\n" +
+                "PART\n{\n\tname = core\n\tparent = 0\n}\nPART\n{\n\tname = tank\n\tparent = 1\n}\n");
+
+            Assert.Equal(1, CraftCleaner.Clean(vessel));
+
+            parts = vessel.GetNodes("PART");
+            Assert.Equal("0", vessel.GetValue("root"));
+            Assert.Equal("-1", parts[0].GetValue("parent"));
+            Assert.Equal("0", parts[1].GetValue("parent"));
         }
 
         [Fact]
