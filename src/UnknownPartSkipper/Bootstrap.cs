@@ -70,9 +70,7 @@ namespace UnknownPartSkipper
                     if (m.Name != name) continue;
                     try
                     {
-                        h.Patch(m,
-                            prefix: new HarmonyMethod(prefixMI),
-                            postfix: null, transpiler: null, finalizer: null);
+                        h.Patch(m, prefix: new HarmonyMethod(prefixMI));
                         Debug.Log("[UPS] Patched " + t.Name + "." + m.Name +
                             "(" + ArgList(m.GetParameters()) + ")");
                         count++;
@@ -114,9 +112,7 @@ namespace UnknownPartSkipper
 
                     try
                     {
-                        h.Patch(c,
-                            prefix: new HarmonyMethod(prefixMI),
-                            postfix: null, transpiler: null, finalizer: null);
+                        h.Patch(c, prefix: new HarmonyMethod(prefixMI));
                         Debug.Log("[UPS] Patched " + t.Name + "..ctor(" +
                             ArgList(ps) + ")");
                         count++;
